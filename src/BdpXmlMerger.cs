@@ -114,7 +114,7 @@ namespace XmlMerger
 			int i      = GetVersionPosition(ConnectionString);
 			if (i >= 0)
 			{
-				string s   = ConnectionString.Substring(i + Version.Length);
+				string s   = ConnectionString.Substring(i + Version.Length - 1);
 				int    p   = s.IndexOf(",");
 				if (p > 0)
 				  s = s.Substring(0,p);
@@ -131,8 +131,8 @@ namespace XmlMerger
 			int i      = GetVersionPosition(ConnectionString);
 			if (i >= 0)
 			{
-				string s   = ConnectionString.Substring(0,i + Version.Length) + FNewVersion;
-				ConnectionString = s + ConnectionString.Substring(s.Length);
+				string s   = ConnectionString.Substring(0,i + Version.Length - 1) + FNewVersion;
+				ConnectionString = s + ConnectionString.Substring(i + Version.Length - 1 + GetVersion(ConnectionString).Length);
 			}
 			return ConnectionString;
 		}
