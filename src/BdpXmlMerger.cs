@@ -90,17 +90,17 @@ namespace XmlMerger
 		}
 
 		/// <summary>
-		/// Returns a negative value when neither key is present. The search ignores case because
-		/// both sides are lowercased.
+		/// Returns where the version value starts, or a negative value when neither key is
+		/// present. The search ignores case because both sides are lowercased.
 		/// </summary>
 		protected int GetVersionPosition(string ConnectionString)
 		{
 			int i      = ConnectionString.ToLower().IndexOf(Version.ToLower());
 			if (i >= 0)
-				return i + 1;
+				return i + Version.Length;
 			i = ConnectionString.ToLower().IndexOf(Version2.ToLower());
 			if (i > 0)
-				return i + 2;
+				return i + Version2.Length;
 			return i;
 		}
 
@@ -114,7 +114,7 @@ namespace XmlMerger
 			int i      = GetVersionPosition(ConnectionString);
 			if (i >= 0)
 			{
-				string s   = ConnectionString.Substring(i + Version.Length - 1);
+				string s   = ConnectionString.Substring(i);
 				int    p   = s.IndexOf(",");
 				if (p > 0)
 				  s = s.Substring(0,p);
@@ -131,8 +131,8 @@ namespace XmlMerger
 			int i      = GetVersionPosition(ConnectionString);
 			if (i >= 0)
 			{
-				string s   = ConnectionString.Substring(0,i + Version.Length - 1) + FNewVersion;
-				ConnectionString = s + ConnectionString.Substring(i + Version.Length - 1 + GetVersion(ConnectionString).Length);
+				string s   = ConnectionString.Substring(0,i) + FNewVersion;
+				ConnectionString = s + ConnectionString.Substring(i + GetVersion(ConnectionString).Length);
 			}
 			return ConnectionString;
 		}
