@@ -176,7 +176,7 @@ namespace XmlMerger
 		/// <summary>
 		/// Copies into the old file each new-file entry whose xsi:type is not already in drivers.
 		/// The first child of the old root serves as the element shell, so its name and attributes
-		/// carry over to the added entries.
+		/// carry over to the added entries; the xsi:type is added where the shell has none.
 		/// </summary>
 		protected void AddNewDrivers(string NodeName,StringCollection drivers,XmlNode cloneNode,XmlElement ExistingNodes)
 		{
@@ -192,6 +192,8 @@ namespace XmlMerger
 					{
 						XmlNode newNode = cloneNode.Clone();
 						newNode.InnerXml = aNode.InnerXml;
+						if (newNode.Attributes[XsiType] == null)
+						   newNode.Attributes.Append((XmlAttribute)doc.ImportNode(attr,true));
 						newNode.Attributes[XsiType].InnerText = attr.InnerText;
 						ExistingNodes.AppendChild(newNode);
 					}
