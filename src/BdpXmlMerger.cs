@@ -151,7 +151,7 @@ namespace XmlMerger
 			for (int i=0; i < docNodes.Count; i++)
 			{
 				XmlNode dataSourceNode = docNodes.Item(i);
-				if (dataSourceNode.Name.ToLower() == Class.ProviderConst.ToLower())
+				if (dataSourceNode.Name.ToLower() == Program.ProviderConst.ToLower())
 				{
 					fileType = BdpXmlFileTypes.dataSourceFile;
 					XmlAttribute attr = dataSourceNode.Attributes["connectionStringType"];
@@ -159,10 +159,10 @@ namespace XmlMerger
 					    FNewVersion = GetVersion(attr.InnerText);
 					break;
 				}
-				if (dataSourceNode.Name.ToLower() == Class.bdpConnectionString.ToLower())
+				if (dataSourceNode.Name.ToLower() == Program.bdpConnectionString.ToLower())
 				{
 					foreach (XmlNode aNode in dataSourceNode.ChildNodes)
-					   if (aNode.Name.ToLower() == Class.AssemblyConst.ToLower())
+					   if (aNode.Name.ToLower() == Program.AssemblyConst.ToLower())
 					   {
 						   FNewVersion = GetVersion(aNode.InnerText);
 						   break;
@@ -222,7 +222,7 @@ namespace XmlMerger
 					if (fileType == BdpXmlFileTypes.connectionFile)
 					{
 						foreach (XmlNode pNode in aNode.ChildNodes)
-						   if (pNode.Name.ToLower() == Class.AssemblyConst.ToLower())
+						   if (pNode.Name.ToLower() == Program.AssemblyConst.ToLower())
 						   {
 							   pNode.InnerText = AdjustVersion(pNode.InnerText);
 							   XmlAttribute attr = aNode.Attributes[XsiType];

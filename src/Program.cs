@@ -1,7 +1,7 @@
 using System;
 namespace XmlMerger
 {
-	class Class
+	class Program
 	{
 		public const string ProviderConst = "provider";
 		public const string ConnectionStringType = "connectionStringType";
