@@ -154,7 +154,7 @@ namespace XmlMerger
 				if (dataSourceNode.Name.ToLower() == Program.ProviderConst.ToLower())
 				{
 					fileType = BdpXmlFileTypes.dataSourceFile;
-					XmlAttribute attr = dataSourceNode.Attributes["connectionStringType"];
+					XmlAttribute attr = dataSourceNode.Attributes[Program.ConnectionStringType];
 					if (attr != null)
 					    FNewVersion = GetVersion(attr.InnerText);
 					break;
