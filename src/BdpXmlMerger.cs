@@ -202,10 +202,10 @@ namespace XmlMerger
 		}
 
 		/// <summary>
-		/// Rewrites versions in the old document in place and then saves it to NewFile, so the old
+		/// Rewrites versions in the old document in place and then saves it to MergedFile, so the old
 		/// file on disk is left untouched.
 		/// </summary>
-		public void ChangeDataSourceVersions(string NodeName,string AttrName,string NewFile)
+		public void ChangeDataSourceVersions(string NodeName,string AttrName,string MergedFile)
 		{
 			XmlElement docElement = doc.DocumentElement;
 			StringCollection drivers = new StringCollection();
@@ -243,7 +243,7 @@ namespace XmlMerger
 			// already present are not duplicated.
 			if ((fileType == BdpXmlFileTypes.connectionFile) && (aCloneNode != null))
 			   AddNewDrivers(NodeName,drivers,aCloneNode,docElement);
-			doc.Save(NewFile);
+			doc.Save(MergedFile);
 		}
 	}
 }
